@@ -165,8 +165,9 @@ namespace Celeste.Mod.RainKit.Tests
             Assert.Equal((7, 1), (Recorded.Count(d => d.Contains("Empty")), Recorded.Count(d => d.Contains("Full"))));
             Assert.Matches("Empty .* at {X:114 Y:984} .* A:0} scale 6", Recorded[2]);
             Recorded.Clear();
-            Run(3.6f);
+            Run(4.1f, 90f);
             level.Render();
+            Assert.Contains("R:255 G:", Recorded[0]);
             Assert.DoesNotContain("G:255", Recorded[0]);
             Assert.DoesNotContain("A:255", Recorded[1]);
             Recorded.Clear();
