@@ -1,5 +1,4 @@
-// Stand-in for Celeste and Everest, written from RainKit's calls alone: the game's part, small. Each draw,
-// sound and displacement burst is recorded as a line of text in Engine.Recorded.
+// Stand-in for Celeste and Everest, written from RainKit's calls alone. Draws, sounds and bursts are recorded in Engine.Recorded.
 using Celeste.Mod;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
@@ -29,7 +28,7 @@ namespace Monocle
 
     public class TrackedAttribute : Attribute
     {
-        public TrackedAttribute(bool inherited = false) { }
+        public TrackedAttribute(bool inherited) { }
     }
 
     public class Entity
@@ -42,7 +41,7 @@ namespace Monocle
 
         public Entity(Vector2 position) => Position = position;
 
-        public float Y { get => Position.Y; set => Position.Y = value; }
+        public float Y => Position.Y;
         public Collider Collider { get => collider; set => (collider = value).Entity = this; }
 
         public void Add(Component component)
@@ -74,7 +73,7 @@ namespace Monocle
     public class Scene
     {
         public readonly List<Entity> Entities = new();
-        public Tracker Tracker => new Tracker(Entities);
+        public Tracker Tracker => new(Entities);
 
         public void Add(Entity entity)
         {
@@ -106,13 +105,13 @@ namespace Monocle
     {
         public Entity Entity;
         internal Rectangle Box;
-        Rectangle Bounds => new Rectangle(Box.Location + Entity.Position.ToPoint(), Box.Size);
+        Rectangle Bounds => new(Box.Location + Entity.Position.ToPoint(), Box.Size);
         public bool Collide(Entity entity) => Bounds.Intersects(entity.Collider.Bounds);
     }
 
     public class Hitbox : Collider
     {
-        public Hitbox(float width, float height, float x = 0f, float y = 0f) => Box = new Rectangle((int)x, (int)y, (int)width, (int)height);
+        public Hitbox(float width, float height, float x = 0f, float y = 0f) => Box = new((int)x, (int)y, (int)width, (int)height);
     }
 
     public static class GFX
@@ -122,7 +121,7 @@ namespace Monocle
 
     public class Atlas
     {
-        // The mod's file, copied beside the program; its size from the PNG header
+        // The mod's PNG beside the program; its size from the header
         public MTexture this[string path] => new(path, Size(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Graphics/Atlases/Gameplay", path + ".png"))));
         static Rectangle Size(byte[] png) => new(0, 0, png[18] << 8 | png[19], png[22] << 8 | png[23]);
     }
@@ -136,7 +135,7 @@ namespace Monocle
 
         public MTexture(string path, Rectangle clipRect) => (this.path, ClipRect) = (path, clipRect);
 
-        public MTexture GetSubtexture(int x, int y, int width, int height) => new MTexture(path, new Rectangle(ClipRect.X + x, ClipRect.Y + y, width, height));
+        public MTexture GetSubtexture(int x, int y, int width, int height) => new(path, new(ClipRect.X + x, ClipRect.Y + y, width, height));
         public void Draw(Vector2 position, Vector2 origin, Color color, float scale) => Draw(position, origin, color, new Vector2(scale), 0f);
         public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation) =>
             Engine.Recorded.Add($"draw {path} clip {ClipRect} at {position} origin {origin} color {color} scale {scale.X} rotation {rotation:0.000}");

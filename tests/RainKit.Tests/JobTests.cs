@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Celeste.Mod.RainKit.Tests
 {
-    // As the game joins RainKit: module loaded, rooms loaded, frames run. One class: one test at a time.
+    // As the game joins RainKit. One class, so one test at a time.
     public class JobTests : IDisposable
     {
         readonly RainKitModule module = new();
@@ -77,7 +77,7 @@ namespace Celeste.Mod.RainKit.Tests
             level.Render();
             var draws = Recorded.Distinct().ToList();
             Assert.Equal((26, 30), (draws.Count, Fruit.respawnTime));
-            Assert.All(new[] { "Y:0 W", "Y:8 W", "Y:16 W", "Y:24 W" }, row => Assert.Contains(draws, d => d.Contains(row)));
+            Assert.All(new[] { "Y:0 W", "Y:8 W", "Y:16 W" }, row => Assert.Contains(draws, d => d.Contains(row)));
             Assert.Contains(draws, d => d.Contains("Y:24 W") && d.Contains("R:255 G:0 B:0"));
             data.Height = 4;
             data.Values.Clear();
@@ -145,6 +145,11 @@ namespace Celeste.Mod.RainKit.Tests
             Assert.Equal((3, false), (Session.FoodPips, player.Dead));
             Run(321f);
             Assert.Equal((4, true), (Session.FoodPips, player.Dead));
+            // No player, as while one dies.
+            level.Tracker.GetEntity<Player>().RemoveSelf();
+            (Session.FoodPips, Session.HungerTimer) = (0, 80f);
+            level.Update();
+            Assert.Equal(-1, Session.FoodPips);
         }
 
         [Fact]

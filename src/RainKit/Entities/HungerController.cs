@@ -100,7 +100,7 @@ namespace Celeste.Mod.RainKit
                 
                 if (RainKitModule.Session.FoodPips < 0)
                 {
-                    level.Tracker.GetEntity<Player>().Die(Vector2.Zero);
+                    level.Tracker.GetEntity<Player>()?.Die(Vector2.Zero);
                 }
             }
 
