@@ -36,7 +36,7 @@ namespace Celeste.Mod.RainKit
             Image img;
             for (var y = 0; y < Length - 8; y += 8)
             {
-                Add(img = new Image(tex.GetSubtexture(0, 8 + 8*(int)(Random.Shared.NextInt64() % 2), 8, 8)));
+                Add(img = new Image(tex.GetSubtexture(0, 8 + 8*Random.Shared.Next(2), 8, 8)));
                 img.Origin.X = 4;
                 img.Origin.Y = -y;
                 images.Add(img);
@@ -116,7 +116,7 @@ namespace Celeste.Mod.RainKit
 
             if (Math.Abs(rotation) < 0.02f && Math.Abs(speed) < 0.2f)
                 rotation = speed = 0;
-            else if (Math.Sign(rotation) != Math.Sign(signOld) && soundDelay <= 0 && Math.Abs(speed) > 0.5f)
+            else if (Math.Sign(rotation) != signOld && soundDelay <= 0 && Math.Abs(speed) > 0.5f)
             {
                 sfx.Play("event:/RainKit_DangleHit");
                 soundDelay = .25f;
@@ -124,8 +124,7 @@ namespace Celeste.Mod.RainKit
             foreach (Image img in images)
                     img.Rotation = rotation;
 
-            var rotatedpos = Calc.AngleToVector(rotation + (MathF.PI / 2), Length - 4);
-            sfx.Position = rotatedpos;
+            sfx.Position = Calc.AngleToVector(rotation + (MathF.PI / 2), Length - 4);
         }
 
         public void CollidePlayer(Player player)
@@ -159,7 +158,7 @@ namespace Celeste.Mod.RainKit
 
         public override void Render()
         {
-            foreach (Component c in base.Components)
+            foreach (Component c in Components)
             {
                 if (c is Image i)
                     i.Render();
