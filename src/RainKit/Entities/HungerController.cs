@@ -212,7 +212,7 @@ namespace Celeste.Mod.RainKit
 
             foreach (LevelData levelData in level.Session.MapData.Levels)
             {
-                EntityData entityData = levelData.Entities.FirstOrDefault((EntityData e) => e.Name == NAME);
+                EntityData entityData = levelData.Entities.FirstOrDefault(e => e.Name == NAME);
                 if (entityData != null)
                 {
                     level.Add(new HungerController(entityData, level.LevelOffset));
